@@ -445,7 +445,7 @@ namespace AccWebSiteSynch
                                 DataTier.GetTableData("delete from wFactorTMP");
                                 // FireTriggers makes any insert triggers on the staging tables run
                                 // during the bulk copy.
-                                SqlBulkCopy _sqlBulkCopy = new SqlBulkCopy(DataTier.Connection, SqlBulkCopyOptions.FireTriggers);
+                                SqlBulkCopy _sqlBulkCopy = new SqlBulkCopy(DataTier.Connection, SqlBulkCopyOptions.FireTriggers, null);
                                 _sqlBulkCopy.DestinationTableName = "dbo.wFactorTMP";
                                 _sqlBulkCopy.WriteToServer(_wFactor);
                                 _wFactor.Clear();
@@ -816,7 +816,7 @@ namespace AccWebSiteSynch
 
                                 IsInsertingFactor = true;
                                 DataTier.GetTableData("delete from wFactorTMP");
-                                SqlBulkCopy _sqlBulkCopy = new SqlBulkCopy(DataTier.Connection, SqlBulkCopyOptions.FireTriggers);
+                                SqlBulkCopy _sqlBulkCopy = new SqlBulkCopy(DataTier.Connection, SqlBulkCopyOptions.FireTriggers, null);
                                 _sqlBulkCopy.DestinationTableName = "dbo.wFactorTMP";
                                 _sqlBulkCopy.WriteToServer(_wFactor);
                                 _wFactor.Clear();

@@ -1,0 +1,168 @@
+using System;
+using System.Data;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using WebSiteSynchService;
+using Xunit;
+
+namespace AccWebSiteSynch.Tests
+{
+    // The reads of frmSynchWC against the stand-ins, with the orders of orders.json: 101 and 102 inside the
+    // Persian period 1402, 103 created in 2022 and modified in 2023.
+    public class ReadFactorTests : IClassFixture<StandIns>
+    {
+        readonly StandIns standIns;
+
+        public ReadFactorTests(StandIns standIns)
+        {
+            this.standIns = standIns;
+            DataTier.GetTableData("delete from wFactor");
+            DataTier.GetTableData("delete from wFactorDetails");
+            DataTier.GetTableData("update tPeriod set xStartDate = '1402/01/01', xEndDate = '1402/12/29'");
+            frmSynchBase.ConnectionError = false;
+        }
+
+        static int[] FactorIds() =>
+            DataTier.GetTableData("select id from wFactor").Rows.Cast<DataRow>().Select(row => (int)row["id"]).OrderBy(id => id).ToArray();
+
+        static DataRow Factor(int id) => DataTier.GetTableData("select * from wFactor").Select("id = " + id).Single();
+
+        static DataRow[] Details(int factorId) => DataTier.GetTableData("select * from wFactorDetails").Select("xFactorId = " + factorId, "id");
+
+        static void DeleteFirstFactor() => DataTier.GetTableData("delete from wFactor where id = (select min(id) from wFactor)");
+
+        static T Find<T>(Form form, string name) where T : Control => (T)form.Controls.Find(name, true)[0];
+
+        static string[] LogLines(Form form) => Find<ListBox>(form, "lstLog").Items.Cast<string>().ToArray();
+
+        static void WaitForRead(Form form)
+        {
+            var btnRead = Find<Button>(form, "btnRead");
+            for (int i = 0; i < 3000 && !btnRead.Enabled; i++)
+            {
+                Application.DoEvents();
+                Thread.Sleep(10);
+            }
+            Assert.True(btnRead.Enabled);
+        }
+
+        static frmSynchWC ShowWindow()
+        {
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            var form = new frmSynchWC();
+            form.Show();
+            return form;
+        }
+
+        [Fact]
+        public void ReadButton_WithReadAllAndRegisteredOrders_ReadsThePeriodWithProgressAndLog()
+        {
+            using (var form = ShowWindow())
+            {
+                Find<CheckBox>(form, "chkReadAll").Checked = true;
+                Find<CheckBox>(form, "chkRegedOrder").Checked = true;
+                Find<Button>(form, "btnRead").PerformClick();
+                WaitForRead(form);
+
+                Assert.Equal(new[] { 101, 102 }, FactorIds());
+                Assert.Equal(100, form.OperationPercent);
+                Assert.Equal("Reading Order Finished", LogLines(form).Last());
+            }
+        }
+
+        [Fact]
+        public void ReadModifiedOrders_Persian_MapsOrdersInThePeriod_ThenResumesFromNewestRegistered()
+        {
+            using (var form = new frmSynchWC())
+            {
+                form.ReadFactor(false);
+
+                Assert.Equal(new[] { 101, 102 }, FactorIds());
+                var factor = Factor(101);
+                Assert.Equal("1402/01/01", factor["xDate"]);
+                Assert.Equal(new DateTime(2023, 3, 21, 10, 15, 0), factor["xRegistrationDate"]);
+                Assert.Equal("علی رضایی", factor["xCustomerName"]);
+                Assert.Equal(12346m, factor["xTotal"]);
+                // Shipping is the "fee" line with the negated order id; the تخفیف fees are the first line's discount.
+                var details = Details(101);
+                Assert.Equal(new[] { -101, 11, 12 }, details.Select(row => (int)row["id"]));
+                Assert.Equal(new object[] { "fee", 500m, 1 }, new[] { details[0]["xKind"], details[0]["xPrice"], details[0]["xQuantity"] });
+                Assert.Equal(new object[] { 9, 5000m, 700m }, new[] { details[1]["xProductId"], details[1]["xPrice"], details[1]["xDiscount"] });
+                Assert.Equal(0m, details[2]["xDiscount"]);
+
+                DeleteFirstFactor();
+                form.ReadFactor(false);
+                Assert.Equal(new[] { 102 }, FactorIds());
+            }
+        }
+
+        [Fact]
+        public void ReadAll_WithoutRegisteredOrders_StartsWhereTheLastImportStopped()
+        {
+            using (var form = new frmSynchWC())
+            {
+                form.ReadFactor(true, true);
+                DeleteFirstFactor();
+
+                form.ReadFactor(true);
+                Assert.Equal(new[] { 102 }, FactorIds());
+
+                form.ReadFactor(true, true);
+                Assert.Equal(new[] { 101, 102 }, FactorIds());
+            }
+        }
+
+        [Fact]
+        public void ReadModifiedOrders_English_KeepsGregorianDatesAndAmounts_ConvertRialToTomansMultipliesByTen()
+        {
+            DataTier.GetTableData("update tPeriod set xStartDate = '2023/01/01', xEndDate = '2023/12/31'");
+            using (var form = new frmSynchWC { IsEnApplication = true, ConvertRialToTomansOnWeb = true })
+            {
+                form.ReadFactor(false);
+
+                Assert.Equal(new[] { 101, 102, 103 }, FactorIds());
+                var factor = Factor(101);
+                Assert.Equal("2023/03/21", factor["xDate"]);
+                Assert.Equal(123456m, factor["xTotal"]);
+                var details = Details(101);
+                Assert.Equal(new object[] { 50004m, 7000m }, new[] { details[1]["xPrice"], details[1]["xDiscount"] });
+            }
+        }
+
+        [Fact]
+        public void Cancel_StopsTheRunningRead()
+        {
+            using (var form = ShowWindow())
+            {
+                Find<Button>(form, "btnRead").PerformClick();
+                Find<Button>(form, "btnCancel").PerformClick();
+                WaitForRead(form);
+
+                Assert.Empty(FactorIds());
+                Assert.DoesNotContain("Reading Order Finished", LogLines(form));
+            }
+        }
+
+        [Fact]
+        public void ShopRefusingTheConsumerKey_EndsTheReadWithConnectionErrorInTheLog()
+        {
+            standIns.StartShop("ck_other");
+            try
+            {
+                using (var form = new frmSynchWC())
+                {
+                    form.ReadFactor(false);
+
+                    Assert.True(frmSynchBase.ConnectionError);
+                    Assert.Contains(LogLines(form), line => line.StartsWith("Error") && line.Contains("401"));
+                    Assert.Empty(FactorIds());
+                }
+            }
+            finally
+            {
+                standIns.StartShop(StandIns.Settings["WooCommerceKey"]);
+            }
+        }
+    }
+}

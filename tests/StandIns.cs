@@ -1,0 +1,69 @@
+using System;
+using System.Collections.Specialized;
+using System.Configuration;
+using System.Data.SqlClient;
+using System.Diagnostics;
+using System.IO;
+using System.Net.Sockets;
+using System.Runtime.CompilerServices;
+using System.Threading;
+
+namespace AccWebSiteSynch.Tests
+{
+    // Starts the database and shop stand-ins of stubs/ where the program's settings point, the shop with
+    // the tests' own orders. (Mono reads App.config once, so the tests take its ports as they are.)
+    public class StandIns : IDisposable
+    {
+        static readonly string tests = TestsFolder(), stubs = Path.Combine(tests, "..", "stubs");
+        public static readonly NameValueCollection Settings = ConfigurationManager.AppSettings;
+        readonly Process sqlServer;
+        Process shop;
+
+        public StandIns()
+        {
+            string database = new SqlConnectionStringBuilder(ConfigurationManager.ConnectionStrings["AccDB"].ConnectionString).DataSource;
+            int port = int.Parse(database.Split(',')[1]);
+            sqlServer = StartAndWait(Path.Combine(stubs, "sqlserver", "sqlserver.py") + " --port " + port, port);
+            StartShop(Settings["WooCommerceKey"]);
+        }
+
+        // (Re)starts the shop, which takes only the given consumer key.
+        public void StartShop(string key)
+        {
+            if (shop != null)
+            {
+                shop.Kill();
+                shop.WaitForExit();
+            }
+            int port = new Uri(Settings["WooCommerceUrl"]).Port;
+            shop = StartAndWait(Path.Combine(stubs, "shop", "shop.py") + " --port " + port + " --key " + key + " --secret " +
+                Settings["WooCommerceSecret"] + " " + Path.Combine(tests, "orders.json"), port);
+        }
+
+        static string TestsFolder([CallerFilePath] string path = "") => Path.GetDirectoryName(path);
+
+        static Process StartAndWait(string arguments, int port)
+        {
+            var process = Process.Start(new ProcessStartInfo("python3", arguments) { UseShellExecute = false });
+            for (int i = 0; i < 100; i++)
+            {
+                try
+                {
+                    new TcpClient("127.0.0.1", port).Close();
+                    return process;
+                }
+                catch (SocketException)
+                {
+                    Thread.Sleep(100);
+                }
+            }
+            throw new TimeoutException(arguments);
+        }
+
+        public void Dispose()
+        {
+            shop.Kill();
+            sqlServer.Kill();
+        }
+    }
+}
