@@ -334,15 +334,6 @@ namespace AccWebSiteSynch
                                                 catch { }
                                             }
 
-                                        if (item.meta_data != null)
-                                            foreach (var mtd in item.meta_data.Where(x => x != null))
-                                            {
-                                                try
-                                                {
-                                                    _wFactorMeta.AddwFactorMetaTMPRow(item.id.Value, mtd.key, mtd.value.ToString());
-                                                }
-                                                catch { }
-                                            }
 
                                    }
                                     catch (Exception ex)

@@ -90,6 +90,8 @@ namespace AccWebSiteSynch.Tests
                 Assert.Equal(new object[] { "fee", 500m, 1 }, new[] { details[0]["xKind"], details[0]["xPrice"], details[0]["xQuantity"] });
                 Assert.Equal(new object[] { 9, 5000m, 700m }, new[] { details[1]["xProductId"], details[1]["xPrice"], details[1]["xDiscount"] });
                 Assert.Equal(0m, details[2]["xDiscount"]);
+                // Each meta entry of the order is staged once.
+                Assert.Equal(1, DataTier.GetTableData("select * from wFactorMetaTmp").Rows.Count);
 
                 DeleteFirstFactor();
                 form.ReadFactor(false);
