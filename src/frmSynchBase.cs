@@ -84,7 +84,7 @@ namespace AccWebSiteSynch
 
         public void SetLog(string text, Log.LogKind kind)
         {
-            OnUIThread(() => lstLog.Items.Add(text));
+            OnUIThread(() => lstLog.TopIndex = lstLog.Items.Add(text));
         }
 
         void OnUIThread(Action action)
