@@ -166,5 +166,26 @@ namespace AccWebSiteSynch.Tests
                 standIns.StartShop(StandIns.Settings["WooCommerceKey"]);
             }
         }
+
+        [Fact]
+        public void DatabaseDown_ReadButtonEndsWithConnectionErrorInTheLog()
+        {
+            standIns.StopDatabase();
+            try
+            {
+                using (var form = ShowWindow())
+                {
+                    Find<Button>(form, "btnRead").PerformClick();
+                    WaitForRead(form);
+
+                    Assert.True(frmSynchBase.ConnectionError);
+                    Assert.StartsWith("Error", LogLines(form).Last());
+                }
+            }
+            finally
+            {
+                standIns.StartDatabase();
+            }
+        }
     }
 }

@@ -16,15 +16,27 @@ namespace AccWebSiteSynch.Tests
     {
         static readonly string tests = TestsFolder(), stubs = Path.Combine(tests, "..", "stubs");
         public static readonly NameValueCollection Settings = ConfigurationManager.AppSettings;
-        readonly Process sqlServer;
-        Process shop;
+        static readonly int databasePort = int.Parse(new SqlConnectionStringBuilder(
+            ConfigurationManager.ConnectionStrings["AccDB"].ConnectionString).DataSource.Split(',')[1]);
+        Process sqlServer, shop;
 
         public StandIns()
         {
-            string database = new SqlConnectionStringBuilder(ConfigurationManager.ConnectionStrings["AccDB"].ConnectionString).DataSource;
-            int port = int.Parse(database.Split(',')[1]);
-            sqlServer = StartAndWait(Path.Combine(stubs, "sqlserver", "sqlserver.py") + " --port " + port, port);
+            StartDatabase();
             StartShop(Settings["WooCommerceKey"]);
+        }
+
+        // (Re)starts the database, empty; pooled connections to an earlier one are dropped.
+        public void StartDatabase()
+        {
+            sqlServer = StartAndWait(Path.Combine(stubs, "sqlserver", "sqlserver.py") + " --port " + databasePort, databasePort);
+            SqlConnection.ClearAllPools();
+        }
+
+        public void StopDatabase()
+        {
+            sqlServer.Kill();
+            sqlServer.WaitForExit();
         }
 
         // (Re)starts the shop, which takes only the given consumer key.
