@@ -11,7 +11,8 @@ using System.Threading;
 namespace AccWebSiteSynch.Tests
 {
     // Starts the database and shop stand-ins of stubs/ where the program's settings point, the shop with
-    // the tests' own orders. (Mono reads App.config once, so the tests take its ports as they are.)
+    // the tests' own orders. (Under Mono the settings can't be changed at run time and read empty once a read
+    // has run, so they are taken once, as they are.)
     public class StandIns : IDisposable
     {
         static readonly string tests = TestsFolder(), stubs = Path.Combine(tests, "..", "stubs");
