@@ -185,15 +185,19 @@ namespace AccWebSiteSynch
                                     // failure of the whole page falls through to a one-by-one
                                     // retry.
                                     xListOrder = wooCommerce.Order.GetAll(param).Result;
+
+                                    // A short page means the shop has no further matching orders, so
+                                    // this is the last pass.
+                                    if (xListOrder.Count < Top)
+                                        xFactorFinished = true;
                                 }
                                 catch (Exception ex)
                                 {
                                     // A failed page is retried as single-order pages. With
                                     // per_page 1, page n is the n-th matching order. For example,
-                                    // page 3 with Top 100 asks for single pages 201 to 299. These
-                                    // orders are only gathered into lstOrders and are not staged
-                                    // in this pass. The page index then moves on.
-                                    for (int i = 1; i < Top; i++)
+                                    // page 3 with Top 100 asks for single pages 201 to 300. The
+                                    // orders read take the page's place and are staged below.
+                                    for (int i = 1; i <= Top; i++)
                                     {
                                         param = new Dictionary<string, string>();
                                         param.Add("per_page", "1");
@@ -204,26 +208,17 @@ namespace AccWebSiteSynch
                                         param.Add("modified_after", xStartDate.ToString("o"));
                                         try
                                         {
-                                            xListOrder = wooCommerce.Order.GetAll(param).Result;
+                                            xListOrder.AddRange(wooCommerce.Order.GetAll(param).Result);
                                         }
                                         catch (Exception exxx)
                                         {
                                         }
-                                        if (xListOrder != null)
-                                            lstOrders.AddRange(xListOrder);
                                     }
-                                    xPageIndex += 1;
-                                    continue;
                                 }
 
 
 
 
-
-                                // A short page means the shop has no further matching orders, so
-                                // this is the last pass.
-                                if (xListOrder.Count < Top)
-                                    xFactorFinished = true;
 
                                 lstOrders.AddRange(xListOrder);
 
@@ -279,7 +274,7 @@ namespace AccWebSiteSynch
 
                                         }
                                     }
-                                    else Pdt = DT.ToString("yyyy/MM/dd");
+                                    else Pdt = DT.ToString("yyyy/MM/dd", CultureInfo.InvariantCulture);
 
                                     try
                                     {
@@ -415,11 +410,10 @@ namespace AccWebSiteSynch
 
 
                                 // If no order on this page survived the filters, nothing is
-                                // staged. The index jumps 300 pages ahead, for example from 5 to
-                                // 305, and pages in between are not read.
+                                // staged and the next page is read.
                                 if (_wFactor.Count == 0)
                                 {
-                                    xPageIndex += 300;
+                                    xPageIndex += 1;
                                     SetLog("Continue Orders PageIndex:" + xPageIndex.ToString(), Log.LogKind.Normal);
                                     continue;
                                 }
@@ -488,13 +482,14 @@ namespace AccWebSiteSynch
                                     SetLog("Convert Orders To Factor:" + xListOrder.Count + " number PageIndex:" + xPageIndex.ToString(), Log.LogKind.Normal);
 
                                     // The procedure turns the staged rows into invoices, called
-                                    // with @id = -2 and a longer command limit. A failure is
-                                    // swallowed, and the loop still moves to the next page.
+                                    // with @id = -2 and a longer command limit. A failure ends the
+                                    // read, and this page's orders stay in the staging tables.
                                     DataTier.GetTableData("exec dbo.wFactorTotFactor @id = -2", DataTier.Connection, 1000);
                                     SetLog("Finished Processing Orders:" + xListOrder.Count + " number PageIndex:" + xPageIndex.ToString(), Log.LogKind.Normal);
                                 }
                                 catch (Exception ex)
                                 {
+                                    throw;
                                 }
                                 
                                 IsInsertingFactor = false;
@@ -612,9 +607,9 @@ namespace AccWebSiteSynch
                                 catch (Exception ex)
                                 {
 
-                                    // Same one-by-one retry as above. xListOrder is reset before
-                                    // each call so a failed call adds nothing.
-                                    for (int i = 1; i < Top; i++)
+                                    // Same one-by-one retry as above. A page that yields no order
+                                    // is passed over.
+                                    for (int i = 1; i <= Top; i++)
                                     {
                                         if (this.IsDisposed)
                                             return;
@@ -629,18 +624,18 @@ namespace AccWebSiteSynch
                                         param.Add("before", xEndDate.ToString("o"));
                                         try
                                         {
-                                            xListOrder = null;
-                                            xListOrder = wooCommerce.Order.GetAll(param).Result;
+                                            xListOrder.AddRange(wooCommerce.Order.GetAll(param).Result);
                                         }
                                         catch (Exception exxx)
                                         {
                                         }
-                                        if (xListOrder != null)
-                                            lstOrders.AddRange(xListOrder);
 
                                     }
-                                    PageIndex += 1;
-                                    continue;
+                                    if (xListOrder.Count == 0)
+                                    {
+                                        PageIndex += 1;
+                                        continue;
+                                    }
                                 }
 
 
@@ -675,7 +670,7 @@ namespace AccWebSiteSynch
                                         // current time. Unlike the other branch, there is no
                                         // period or SQL-date check here, so every returned order
                                         // is staged.
-                                        DateTime DT = DateTime.Parse((item.date_created.HasValue ? item.date_created.Value : (item.date_modified.HasValue ? item.date_modified.Value : DateTime.Now)).ToString(), new System.Globalization.CultureInfo("en-US").DateTimeFormat);
+                                        DateTime DT = DateTime.Parse((item.date_created.HasValue ? item.date_created.Value : (item.date_modified.HasValue ? item.date_modified.Value : DateTime.Now)).ToString(new System.Globalization.CultureInfo("en-US").DateTimeFormat), new System.Globalization.CultureInfo("en-US").DateTimeFormat);
                                         string Pdt = "";
                                         if (!IsEnApplication)
                                         {
@@ -697,7 +692,7 @@ namespace AccWebSiteSynch
 
                                             }
                                         }
-                                        else Pdt = DT.ToString("yyyy/MM/dd");
+                                        else Pdt = DT.ToString("yyyy/MM/dd", CultureInfo.InvariantCulture);
                                         // Same truncation and row mapping as in the
                                         // modified-orders branch. A failure here drops the whole
                                         // order.
@@ -862,6 +857,7 @@ namespace AccWebSiteSynch
                                 }
                                 catch (Exception ex)
                                 {
+                                    throw;
                                 }
                                 
 

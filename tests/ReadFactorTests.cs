@@ -1,8 +1,11 @@
 using System;
 using System.Data;
+using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
+using Newtonsoft.Json.Linq;
 using WebSiteSynchService;
 using Xunit;
 
@@ -45,6 +48,21 @@ namespace AccWebSiteSynch.Tests
                 Thread.Sleep(10);
             }
             Assert.True(btnRead.Enabled);
+        }
+
+        // Runs a read on a machine with the given culture.
+        static void InCulture(string name, Action read)
+        {
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo(name);
+            try
+            {
+                read();
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
 
         static frmSynchWC ShowWindow()
@@ -110,8 +128,9 @@ namespace AccWebSiteSynch.Tests
                 form.ReadFactor(true);
                 Assert.Equal(new[] { 102 }, FactorIds());
 
-                form.ReadFactor(true, true);
+                InCulture("fa-IR", () => form.ReadFactor(true, true));
                 Assert.Equal(new[] { 101, 102 }, FactorIds());
+                Assert.Equal(new DateTime(2023, 5, 1, 8, 0, 0), Factor(102)["xRegistrationDate"]);
             }
         }
 
@@ -121,7 +140,7 @@ namespace AccWebSiteSynch.Tests
             DataTier.GetTableData("update tPeriod set xStartDate = '2023/01/01', xEndDate = '2023/12/31'");
             using (var form = new frmSynchWC { IsEnApplication = true, ConvertRialToTomansOnWeb = true })
             {
-                form.ReadFactor(false);
+                InCulture("de-DE", () => form.ReadFactor(false));
 
                 Assert.Equal(new[] { 101, 102, 103 }, FactorIds());
                 var factor = Factor(101);
@@ -129,6 +148,42 @@ namespace AccWebSiteSynch.Tests
                 Assert.Equal(123456m, factor["xTotal"]);
                 var details = Details(101);
                 Assert.Equal(new object[] { 50004m, 7000m }, new[] { details[1]["xPrice"], details[1]["xDiscount"] });
+            }
+        }
+
+        [Fact]
+        public void Reads_GoOnPastAPageOutsideThePeriod_AndStageAFailedPageOrderByOrder()
+        {
+            // Orders 1 to 100 are created before the period; the page after them fails on order 102's
+            // fractional quantity, which a single-order request then fails alone.
+            var orders = JArray.Parse(File.ReadAllText(StandIns.Orders));
+            var shopOrders = new JArray(Enumerable.Range(1, 100).Select(id => { var order = orders[2].DeepClone(); order["id"] = id; return order; }));
+            var broken = orders[1].DeepClone();
+            broken["id"] = 102;
+            broken["line_items"][0]["quantity"] = 1.5;
+            orders[1]["id"] = 103;
+            shopOrders.Add(orders[0]);
+            shopOrders.Add(broken);
+            shopOrders.Add(orders[1]);
+            string file = Path.GetTempFileName();
+            File.WriteAllText(file, shopOrders.ToString());
+            standIns.StartShop(StandIns.Settings["WooCommerceKey"], file);
+            try
+            {
+                using (var form = new frmSynchWC())
+                {
+                    form.ReadFactor(false);
+                    Assert.Equal(new[] { 101, 103 }, FactorIds());
+
+                    DataTier.GetTableData("delete from wFactor");
+                    form.ReadFactor(true, true);
+                    Assert.Equal(new[] { 101, 103 }, FactorIds());
+                }
+            }
+            finally
+            {
+                standIns.StartShop(StandIns.Settings["WooCommerceKey"]);
+                File.Delete(file);
             }
         }
 

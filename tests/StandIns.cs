@@ -40,8 +40,10 @@ namespace AccWebSiteSynch.Tests
             sqlServer.WaitForExit();
         }
 
-        // (Re)starts the shop, which takes only the given consumer key.
-        public void StartShop(string key)
+        public static readonly string Orders = Path.Combine(tests, "orders.json");
+
+        // (Re)starts the shop, which takes only the given consumer key, with the orders of the given file.
+        public void StartShop(string key, string orders = null)
         {
             if (shop != null)
             {
@@ -50,7 +52,7 @@ namespace AccWebSiteSynch.Tests
             }
             int port = new Uri(Settings["WooCommerceUrl"]).Port;
             shop = StartAndWait(Path.Combine(stubs, "shop", "shop.py") + " --port " + port + " --key " + key + " --secret " +
-                Settings["WooCommerceSecret"] + " " + Path.Combine(tests, "orders.json"), port);
+                Settings["WooCommerceSecret"] + " " + (orders ?? Orders), port);
         }
 
         static string TestsFolder([CallerFilePath] string path = "") => Path.GetDirectoryName(path);
