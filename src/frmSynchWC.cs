@@ -191,7 +191,7 @@ namespace AccWebSiteSynch
                                     if (xListOrder.Count < Top)
                                         xFactorFinished = true;
                                 }
-                                catch (Exception ex)
+                                catch
                                 {
                                     // A failed page is retried as single-order pages. With
                                     // per_page 1, page n is the n-th matching order. For example,
@@ -210,7 +210,7 @@ namespace AccWebSiteSynch
                                         {
                                             xListOrder.AddRange(wooCommerce.Order.GetAll(param).Result);
                                         }
-                                        catch (Exception exxx)
+                                        catch
                                         {
                                         }
                                     }
@@ -331,7 +331,7 @@ namespace AccWebSiteSynch
 
 
                                    }
-                                    catch (Exception ex)
+                                    catch
                                     {
                                         continue;
                                     }
@@ -477,20 +477,13 @@ namespace AccWebSiteSynch
                                 _sqlBulkCopy.Close();
 
 
-                                try
-                                {
-                                    SetLog("Convert Orders To Factor:" + xListOrder.Count + " number PageIndex:" + xPageIndex.ToString(), Log.LogKind.Normal);
+                                SetLog("Convert Orders To Factor:" + xListOrder.Count + " number PageIndex:" + xPageIndex.ToString(), Log.LogKind.Normal);
 
-                                    // The procedure turns the staged rows into invoices, called
-                                    // with @id = -2 and a longer command limit. A failure ends the
-                                    // read, and this page's orders stay in the staging tables.
-                                    DataTier.GetTableData("exec dbo.wFactorTotFactor @id = -2", DataTier.Connection, 1000);
-                                    SetLog("Finished Processing Orders:" + xListOrder.Count + " number PageIndex:" + xPageIndex.ToString(), Log.LogKind.Normal);
-                                }
-                                catch (Exception ex)
-                                {
-                                    throw;
-                                }
+                                // The procedure turns the staged rows into invoices, called
+                                // with @id = -2 and a longer command limit. A failure ends the
+                                // read, and this page's orders stay in the staging tables.
+                                DataTier.GetTableData("exec dbo.wFactorTotFactor @id = -2", DataTier.Connection, 1000);
+                                SetLog("Finished Processing Orders:" + xListOrder.Count + " number PageIndex:" + xPageIndex.ToString(), Log.LogKind.Normal);
                                 
                                 IsInsertingFactor = false;
                                 if (xListOrder.Count == 0)
@@ -604,7 +597,7 @@ namespace AccWebSiteSynch
                                     xListOrder = wooCommerce.Order.GetAll(param).Result;
 
                                 }
-                                catch (Exception ex)
+                                catch
                                 {
 
                                     // Same one-by-one retry as above. A page that yields no order
@@ -626,7 +619,7 @@ namespace AccWebSiteSynch
                                         {
                                             xListOrder.AddRange(wooCommerce.Order.GetAll(param).Result);
                                         }
-                                        catch (Exception exxx)
+                                        catch
                                         {
                                         }
 
@@ -734,7 +727,7 @@ namespace AccWebSiteSynch
                                             }
 
                                     }
-                                    catch (Exception ex)
+                                    catch
                                     {
                                         continue;
                                     }
@@ -848,17 +841,10 @@ namespace AccWebSiteSynch
 
 
 
-                                try
-                                {
-                                    SetLog("Convert Orders To Factor:" + xListOrder.Count + " number PageIndex:" + PageIndex.ToString(), Log.LogKind.Normal);
+                                SetLog("Convert Orders To Factor:" + xListOrder.Count + " number PageIndex:" + PageIndex.ToString(), Log.LogKind.Normal);
 
-                                    DataTier.GetTableData("exec dbo.wFactorTotFactor @id = -2", DataTier.Connection, 1000);
-                                    SetLog("Finished Processing Orders:" + xListOrder.Count + " number PageIndex:" + PageIndex.ToString(), Log.LogKind.Normal);
-                                }
-                                catch (Exception ex)
-                                {
-                                    throw;
-                                }
+                                DataTier.GetTableData("exec dbo.wFactorTotFactor @id = -2", DataTier.Connection, 1000);
+                                SetLog("Finished Processing Orders:" + xListOrder.Count + " number PageIndex:" + PageIndex.ToString(), Log.LogKind.Normal);
                                 
 
 
