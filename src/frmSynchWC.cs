@@ -120,7 +120,6 @@ namespace AccWebSiteSynch
                             bool xFactorFinished = false;
 
                             var param = new Dictionary<string, string>();
-                            param = new Dictionary<string, string>();
                             // A one-item request sorted ascending by id gives the lowest matching
                             // id. It is used only to scale the progress percentage.
                             param.Add("per_page", "1");
@@ -137,7 +136,6 @@ namespace AccWebSiteSynch
                             else
                                 MinOrder = 0;
 
-                            param = new Dictionary<string, string>();
                             param = new Dictionary<string, string>();
                             // The same one-item request sorted descending gives the highest id. It
                             // is the progress ceiling, and reaching it marks the read as
@@ -545,7 +543,6 @@ namespace AccWebSiteSynch
                             #endregion
 
                             var param = new Dictionary<string, string>();
-                            param = new Dictionary<string, string>();
                             param.Add("per_page", "1");
                             param.Add("page", PageIndex.ToString());
                             param.Add("orderby", "id");
