@@ -227,7 +227,7 @@ namespace AccWebSiteSynch
                                 wFactorDataTable _wFactor = new wFactorDataTable();
                                 wFactorDetailsDataTable _wFactorDetail = new wFactorDetailsDataTable();
                                 wFactorMetaTMPDataTable _wFactorMeta = new wFactorMetaTMPDataTable();
-                                wFactorDetailsMetaTmpDataTable _wFactorDeatilMeta = new wFactorDetailsMetaTmpDataTable();
+                                wFactorDetailsMetaTmpDataTable _wFactorDetailMeta = new wFactorDetailsMetaTmpDataTable();
                                 wFeeLinesDataTable _wFeeLines = new wFeeLinesDataTable();
                                 foreach (var item in xListOrder)
                                 {
@@ -373,7 +373,7 @@ namespace AccWebSiteSynch
                                                 {
                                                     try
                                                     {
-                                                        _wFactorDeatilMeta.AddwFactorDetailsMetaTmpRow(order.id.Value, mtd.id.Value, mtd.key, mtd.value.ToString());
+                                                        _wFactorDetailMeta.AddwFactorDetailsMetaTmpRow(order.id.Value, mtd.id.Value, mtd.key, mtd.value.ToString());
                                                     }
                                                     catch
                                                     {
@@ -453,12 +453,12 @@ namespace AccWebSiteSynch
                                 }
 
 
-                                if (_wFactorDeatilMeta.Count > 0)
+                                if (_wFactorDetailMeta.Count > 0)
                                 {
                                     DataTier.GetTableData("delete from wfactorDetailsMetaTmp");
                                     _sqlBulkCopy.DestinationTableName = "dbo.wFactorDetailsMetaTmp";
-                                    _sqlBulkCopy.WriteToServer(_wFactorDeatilMeta);
-                                    _wFactorDeatilMeta.Clear();
+                                    _sqlBulkCopy.WriteToServer(_wFactorDetailMeta);
+                                    _wFactorDetailMeta.Clear();
 
                                 }
 
@@ -534,7 +534,7 @@ namespace AccWebSiteSynch
                             wFactorDataTable _wFactor = new wFactorDataTable();
                             wFactorDetailsDataTable _wFactorDetail = new wFactorDetailsDataTable();
                             wFactorMetaTMPDataTable _wFactorMeta = new wFactorMetaTMPDataTable();
-                            wFactorDetailsMetaTmpDataTable _wFactorDeatilMeta = new wFactorDetailsMetaTmpDataTable();
+                            wFactorDetailsMetaTmpDataTable _wFactorDetailMeta = new wFactorDetailsMetaTmpDataTable();
                             wFeeLinesDataTable _wFeeLines = new wFeeLinesDataTable();
 
 
@@ -759,7 +759,7 @@ namespace AccWebSiteSynch
                                                 {
                                                     try
                                                     {
-                                                        _wFactorDeatilMeta.AddwFactorDetailsMetaTmpRow(order.id.Value, mtd.id.Value
+                                                        _wFactorDetailMeta.AddwFactorDetailsMetaTmpRow(order.id.Value, mtd.id.Value
                                                             , mtd.key, mtd.value.ToString());
                                                     }
                                                     catch
@@ -817,12 +817,12 @@ namespace AccWebSiteSynch
                                 }
 
 
-                                if (_wFactorDeatilMeta.Count > 0)
+                                if (_wFactorDetailMeta.Count > 0)
                                 {
                                     DataTier.GetTableData("delete from wfactorDetailsMetaTmp");
                                     _sqlBulkCopy.DestinationTableName = "dbo.wFactorDetailsMetaTmp";
-                                    _sqlBulkCopy.WriteToServer(_wFactorDeatilMeta);
-                                    _wFactorDeatilMeta.Clear();
+                                    _sqlBulkCopy.WriteToServer(_wFactorDetailMeta);
+                                    _wFactorDetailMeta.Clear();
 
                                 }
 
