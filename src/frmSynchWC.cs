@@ -128,10 +128,10 @@ namespace AccWebSiteSynch
                             param.Add("modified_after", xStartDate.ToString("o"));
                             param.Add("order", "asc");
 
-                            var LstOrder = wooCommerce.Order.GetAll(param).Result;
-                            if (LstOrder.Count > 0)
+                            var LstMinOrder = wooCommerce.Order.GetAll(param).Result;
+                            if (LstMinOrder.Count > 0)
                             {
-                                MinOrder = LstOrder.First().id.Value;
+                                MinOrder = LstMinOrder.First().id.Value;
                             }
                             else
                                 MinOrder = 0;
@@ -146,10 +146,10 @@ namespace AccWebSiteSynch
                             param.Add("modified_after", xStartDate.ToString("o"));
                             param.Add("order", "desc");
 
-                            var LstOrder2 = wooCommerce.Order.GetAll(param).Result;
-                            if (LstOrder2.Count > 0)
+                            var LstMaxOrder = wooCommerce.Order.GetAll(param).Result;
+                            if (LstMaxOrder.Count > 0)
                             {
-                                MaxOrder = LstOrder2.First().id.Value;
+                                MaxOrder = LstMaxOrder.First().id.Value;
                             }
                             else
                                 MaxOrder = 0;
@@ -552,11 +552,11 @@ namespace AccWebSiteSynch
                             // loop below.
                             param.Add("order", "desc");
 
-                            var LstOrder = wooCommerce.Order.GetAll(param).Result;
+                            var LstMaxOrder = wooCommerce.Order.GetAll(param).Result;
 
-                            if (LstOrder.Count > 0)
+                            if (LstMaxOrder.Count > 0)
                             {
-                                MaxOrder = LstOrder.First().id.Value;
+                                MaxOrder = LstMaxOrder.First().id.Value;
                             }
                             else
                                 MaxOrder = 0;
