@@ -238,7 +238,7 @@ namespace AccWebSiteSynch
                                     // PersianCalendar. Otherwise the Gregorian date is converted
                                     // to Persian. Example: 2023-03-21 outside that case gives Pdt
                                     // 1402/01/01.
-                                    var Ptime = new PersianCalendar();
+                                    var PersianCal = new PersianCalendar();
                                     DateTime DT = item.date_created.HasValue ? item.date_created.Value : DateTime.Now;
                                     string Pdt = "";
                                     if (!IsEnApplication)
@@ -248,12 +248,12 @@ namespace AccWebSiteSynch
                                             if (item.date_created.Value.Year.ToString() == Period)
                                             {
                                                 Pdt = DT.Year.ToString() + "/" + DT.Month.ToString("00") + "/" + DT.Day.ToString("00") + "";
-                                                DT = new DateTime(DT.Year, DT.Month, DT.Day, DT.Hour, DT.Minute, DT.Second, Ptime);
+                                                DT = new DateTime(DT.Year, DT.Month, DT.Day, DT.Hour, DT.Minute, DT.Second, PersianCal);
 
                                             }
                                             else
                                             {
-                                                Pdt = Ptime.GetYear(DT).ToString() + "/" + Ptime.GetMonth(DT).ToString("00") + "/" + Ptime.GetDayOfMonth(DT).ToString("00") + "";
+                                                Pdt = PersianCal.GetYear(DT).ToString() + "/" + PersianCal.GetMonth(DT).ToString("00") + "/" + PersianCal.GetDayOfMonth(DT).ToString("00") + "";
                                             }
                                             // Orders whose date cannot be stored as an SQL
                                             // datetime are skipped, and so are orders whose
@@ -654,7 +654,7 @@ namespace AccWebSiteSynch
 
 
 
-                                        var Ptime = new PersianCalendar();
+                                        var PersianCal = new PersianCalendar();
 
                                         // The date falls back to the modified date, then to the
                                         // current time. Unlike the other branch, there is no
@@ -669,12 +669,12 @@ namespace AccWebSiteSynch
                                                 if (item.date_created.Value.Year.ToString() == Period)
                                                 {
                                                     Pdt = DT.Year.ToString() + "/" + DT.Month.ToString("00") + "/" + DT.Day.ToString("00") + "";
-                                                    DT = new DateTime(DT.Year, DT.Month, DT.Day, DT.Hour, DT.Minute, DT.Second, Ptime);
+                                                    DT = new DateTime(DT.Year, DT.Month, DT.Day, DT.Hour, DT.Minute, DT.Second, PersianCal);
 
                                                 }
                                                 else
                                                 {
-                                                    Pdt = Ptime.GetYear(DT).ToString() + "/" + Ptime.GetMonth(DT).ToString("00") + "/" + Ptime.GetDayOfMonth(DT).ToString("00") + "";
+                                                    Pdt = PersianCal.GetYear(DT).ToString() + "/" + PersianCal.GetMonth(DT).ToString("00") + "/" + PersianCal.GetDayOfMonth(DT).ToString("00") + "";
                                                 }
                                             }
                                             catch
