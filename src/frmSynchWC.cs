@@ -349,7 +349,7 @@ namespace AccWebSiteSynch
                                     discount = Math.Abs(item.fee_lines.Where(x => x.name == "تخفیف" && x.total.HasValue).Sum(x => ((ConvertRialToTomansOnWeb ? 10 : 1) * x.total.Value)));
                                     int xItemNumber = 0;
 
-                                    foreach (var order in item.line_items)
+                                    foreach (var lineItem in item.line_items)
                                     {
                                         xItemNumber += 1;
 
@@ -360,20 +360,20 @@ namespace AccWebSiteSynch
                                             // the product id, so each variation maps to its own
                                             // item. A failure on one line skips that line but
                                             // keeps the rest of the order.
-                                            _wFactorDetail.AddwFactorDetailsRow(order.id.Value, item.id.Value, order.variation_id > 0 ? order.variation_id.Value : order.product_id.Value, order.name,
+                                            _wFactorDetail.AddwFactorDetailsRow(lineItem.id.Value, item.id.Value, lineItem.variation_id > 0 ? lineItem.variation_id.Value : lineItem.product_id.Value, lineItem.name,
 
-                                            (ConvertRialToTomansOnWeb ? 10 : 1) * (IsEnApplication ? order.price.Value : (decimal)(long)Math.Round(order.price.Value)),
+                                            (ConvertRialToTomansOnWeb ? 10 : 1) * (IsEnApplication ? lineItem.price.Value : (decimal)(long)Math.Round(lineItem.price.Value)),
 
-                                            order.quantity.Value, "item", -1, -1, -1, "", -1, (ConvertRialToTomansOnWeb ? 10 : 1) * (IsEnApplication ? order.total_tax.Value : (decimal)(long)Math.Round(order.total_tax.Value)),
+                                            lineItem.quantity.Value, "item", -1, -1, -1, "", -1, (ConvertRialToTomansOnWeb ? 10 : 1) * (IsEnApplication ? lineItem.total_tax.Value : (decimal)(long)Math.Round(lineItem.total_tax.Value)),
                                             xItemNumber == 1 ? discount : 0);
 
 
-                                            if (order.meta_data != null)
-                                                foreach (var mtd in order.meta_data.Where(x => x != null))
+                                            if (lineItem.meta_data != null)
+                                                foreach (var mtd in lineItem.meta_data.Where(x => x != null))
                                                 {
                                                     try
                                                     {
-                                                        _wFactorDetailMeta.AddwFactorDetailsMetaTmpRow(order.id.Value, mtd.id.Value, mtd.key, mtd.value.ToString());
+                                                        _wFactorDetailMeta.AddwFactorDetailsMetaTmpRow(lineItem.id.Value, mtd.id.Value, mtd.key, mtd.value.ToString());
                                                     }
                                                     catch
                                                     {
@@ -740,26 +740,26 @@ namespace AccWebSiteSynch
                                     discount = Math.Abs(item.fee_lines.Where(x => x.name == "تخفیف" && x.total.HasValue).Sum(x => ((ConvertRialToTomansOnWeb ? 10 : 1) * x.total.Value)));
                                     int xItemNumber = 0;
 
-                                    foreach (var order in item.line_items)
+                                    foreach (var lineItem in item.line_items)
                                     {
                                         xItemNumber += 1;
 
 
                                         try
                                         {
-                                            _wFactorDetail.AddwFactorDetailsRow(order.id.Value, item.id.Value, order.variation_id >0 ? order.variation_id.Value : order.product_id.Value, order.name,
+                                            _wFactorDetail.AddwFactorDetailsRow(lineItem.id.Value, item.id.Value, lineItem.variation_id >0 ? lineItem.variation_id.Value : lineItem.product_id.Value, lineItem.name,
 
-                                            (ConvertRialToTomansOnWeb ? 10 : 1) * (IsEnApplication ? order.price.Value : (decimal)(long)Math.Round(order.price.Value)),
+                                            (ConvertRialToTomansOnWeb ? 10 : 1) * (IsEnApplication ? lineItem.price.Value : (decimal)(long)Math.Round(lineItem.price.Value)),
 
-                                            order.quantity.Value, "item", -1, -1, -1, "", -1, (ConvertRialToTomansOnWeb ? 10 : 1) * (IsEnApplication ? order.total_tax.Value : (decimal)(long)Math.Round(order.total_tax.Value)),
+                                            lineItem.quantity.Value, "item", -1, -1, -1, "", -1, (ConvertRialToTomansOnWeb ? 10 : 1) * (IsEnApplication ? lineItem.total_tax.Value : (decimal)(long)Math.Round(lineItem.total_tax.Value)),
                                             xItemNumber == 1 ? discount : 0);
 
-                                            if (order.meta_data != null)
-                                                foreach (var mtd in order.meta_data.Where(x => x != null))
+                                            if (lineItem.meta_data != null)
+                                                foreach (var mtd in lineItem.meta_data.Where(x => x != null))
                                                 {
                                                     try
                                                     {
-                                                        _wFactorDetailMeta.AddwFactorDetailsMetaTmpRow(order.id.Value, mtd.id.Value
+                                                        _wFactorDetailMeta.AddwFactorDetailsMetaTmpRow(lineItem.id.Value, mtd.id.Value
                                                             , mtd.key, mtd.value.ToString());
                                                     }
                                                     catch
